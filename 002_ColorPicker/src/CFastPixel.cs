@@ -1,0 +1,69 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+
+namespace ColorPicker
+{
+  internal class CFastPixel
+	{
+		private nint _bmpPtr = IntPtr.Zero;
+		private BitmapData _bmpData;
+		private byte[] _rgbValues = Array.Empty<byte>();
+		private readonly bool _isAlpha;
+		private readonly int _width;
+		private readonly int _height;
+		private bool _locked;
+		private readonly Bitmap _bitmap;
+
+		public CFastPixel(Bitmap bmp)
+		{
+			_bitmap = bmp;
+			// Indexed formats hold palette indices, not colour bytes, so they are refused.
+			if (bmp.PixelFormat.HasFlag(PixelFormat.Indexed))
+				throw new Exception("Can't lock indexed bitmap");
+			_isAlpha = bmp.PixelFormat.HasFlag(PixelFormat.Alpha);
+			_width = bmp.Width;
+			_height = bmp.Height;
+		}
+
+		public void Lock()
+		{
+			if (_locked)
+				throw new Exception("Bitmap already locked");
+			_bmpData = _bitmap.LockBits(new Rectangle(0, 0, _width, _height), ImageLockMode.ReadWrite,
+			                            _bitmap.PixelFormat);
+			_rgbValues = new byte[_width*_height*(_isAlpha ? 4 : 3)];
+			_bmpPtr = _bmpData.Scan0;
+			Marshal.Copy(_bmpPtr, _rgbValues, 0, _rgbValues.Length);
+			_locked = true;
+		}
+
+		public void UnLock()
+		{
+			if (!_locked)
+				throw new Exception("Bitmap not locked");
+			// The buffer must be copied back before UnlockBits, because Scan0 is no longer usable
+			// after unlocking.
+			Marshal.Copy(_rgbValues, 0, _bmpPtr, _rgbValues.Length);
+			if (_bmpData != null)
+				_bitmap.UnlockBits(_bmpData);
+			_locked = false;
+		}
+
+		public void SetPixel(int x, int y, Color c)
+		{
+			if (!_locked)
+				throw new Exception("Bitmap not locked");
+			// Byte offset of the pixel; with width 10 and alpha, x=2, y=1 gives (1*10+2)*4 = 48.
+			int i = (y*_width + x)*(_isAlpha ? 4 : 3);
+			// Locked 24- and 32-bit pixels are stored blue, green, red, then alpha, so channels
+			// are written in that order.
+			_rgbValues[i] = c.B;
+			_rgbValues[i + 1] = c.G;
+			_rgbValues[i + 2] = c.R;
+			if (_isAlpha)
+				_rgbValues[i + 3] = c.A;
+		}
+	}
+}
