@@ -33,7 +33,7 @@ namespace ColorPicker
 				throw new Exception("Bitmap already locked");
 			_bmpData = _bitmap.LockBits(new Rectangle(0, 0, _width, _height), ImageLockMode.ReadWrite,
 			                            _bitmap.PixelFormat);
-			_rgbValues = new byte[_width*_height*(_isAlpha ? 4 : 3)];
+			_rgbValues = new byte[_bmpData.Stride*_height];
 			_bmpPtr = _bmpData.Scan0;
 			Marshal.Copy(_bmpPtr, _rgbValues, 0, _rgbValues.Length);
 			_locked = true;
@@ -55,8 +55,9 @@ namespace ColorPicker
 		{
 			if (!_locked)
 				throw new Exception("Bitmap not locked");
-			// Byte offset of the pixel; with width 10 and alpha, x=2, y=1 gives (1*10+2)*4 = 48.
-			int i = (y*_width + x)*(_isAlpha ? 4 : 3);
+			// Byte offset of the pixel; rows are Stride bytes apart, so with a stride of 40 and alpha,
+			// x=2, y=1 gives 1*40 + 2*4 = 48.
+			int i = y*_bmpData.Stride + x*(_isAlpha ? 4 : 3);
 			// Locked 24- and 32-bit pixels are stored blue, green, red, then alpha, so channels
 			// are written in that order.
 			_rgbValues[i] = c.B;
