@@ -13,18 +13,19 @@ namespace Tests
 		[InlineData(PixelFormat.Format32bppArgb)]
 		public void SetPixelWritesEveryPixelBackOnUnLock(PixelFormat format)
 		{
+			Color ColorAt(int x, int y) => Color.FromArgb(255, x*20, y*80, 200 - x*10);
 			using (Bitmap bitmap = new Bitmap(10, 3, format))
 			{
 				CFastPixel fastPixel = new CFastPixel(bitmap);
 				fastPixel.Lock();
 				for (int y = 0; y < 3; y++)
 					for (int x = 0; x < 10; x++)
-						fastPixel.SetPixel(x, y, Color.FromArgb(255, x*20, y*80, 200 - x*10));
+						fastPixel.SetPixel(x, y, ColorAt(x, y));
 				fastPixel.UnLock();
 
 				for (int y = 0; y < 3; y++)
 					for (int x = 0; x < 10; x++)
-						Assert.Equal(Color.FromArgb(255, x*20, y*80, 200 - x*10).ToArgb(), bitmap.GetPixel(x, y).ToArgb());
+						Assert.Equal(ColorAt(x, y).ToArgb(), bitmap.GetPixel(x, y).ToArgb());
 			}
 		}
 
