@@ -11,6 +11,7 @@ namespace Tests
 		[Theory]
 		[InlineData(PixelFormat.Format24bppRgb)]
 		[InlineData(PixelFormat.Format32bppArgb)]
+		[InlineData(PixelFormat.Format32bppRgb)]
 		public void SetPixelWritesEveryPixelBackOnUnLock(PixelFormat format)
 		{
 			Color ColorAt(int x, int y) => Color.FromArgb(255, x*20, y*80, 200 - x*10);

@@ -55,9 +55,9 @@ namespace ColorPicker
 		{
 			if (!_locked)
 				throw new Exception("Bitmap not locked");
-			// Byte offset of the pixel; rows are Stride bytes apart, so with a stride of 40 and alpha,
-			// x=2, y=1 gives 1*40 + 2*4 = 48.
-			int i = y*_bmpData.Stride + x*(_isAlpha ? 4 : 3);
+			// Byte offset of the pixel; rows are Stride bytes apart, so with a stride of 40 and 32 bits
+			// a pixel, x=2, y=1 gives 1*40 + 2*4 = 48.
+			int i = y*_bmpData.Stride + x*(Image.GetPixelFormatSize(_bmpData.PixelFormat)/8);
 			// Locked 24- and 32-bit pixels are stored blue, green, red, then alpha, so channels
 			// are written in that order.
 			_rgbValues[i] = c.B;
