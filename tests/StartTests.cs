@@ -89,10 +89,12 @@ namespace Tests
         public void WithoutUpdatesFolderDeletesModulesAndDoesNotStartMainProgram()
         {
             File.Copy(_standIn, In("OutfitTool.exe"));
+            Write("modules/Old2/old.dll");
 
-            Assert.Equal(0, RunStart("delete_module=Old key=value"));
+            Assert.Equal(0, RunStart("delete_module=Old delete_module=Old2 key=value"));
 
             Assert.False(Directory.Exists(In("modules/Old")));
+            Assert.False(Directory.Exists(In("modules/Old2")));
             Assert.Contains("Module deleted Old", File.ReadAllText(In("start.log")));
             Assert.Null(WaitForArguments(2000));
         }

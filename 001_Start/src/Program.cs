@@ -20,15 +20,15 @@ namespace Start
             _logger = new FileLogger();
 
             _logger.Info("Parsing parameters");
-            Dictionary<string, string> allowedParams = new Dictionary<string, string>();
-            // Only arguments with exactly one '=' are kept; "a=b=c" and bare flags are dropped. A
-            // repeated key makes Add throw, so a second delete_module aborts the launcher.
+            List<KeyValuePair<string, string>> allowedParams = new List<KeyValuePair<string, string>>();
+            // Only arguments with exactly one '=' are kept; "a=b=c" and bare flags are dropped.
+            // delete_module may be repeated, one module each.
             foreach (string param in args)
             {
                 string[] split = param.Split('=');
                 if (split.Length == 2)
                 {
-                    allowedParams.Add(split[0], split[1]);
+                    allowedParams.Add(new KeyValuePair<string, string>(split[0], split[1]));
                 }
             }
 
