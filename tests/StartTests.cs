@@ -86,6 +86,30 @@ namespace Tests
         }
 
         [Fact]
+        public void KeepsStagedUpdatesWhoseOldFilesStayLocked()
+        {
+            Write("updates/ModA/new.dll");
+            Directory.CreateDirectory(In("updates/OutfitTool"));
+            File.Copy(_standIn, In("updates/OutfitTool/OutfitTool.exe"));
+            Write("modules/ModA/old.dll");
+            Write("locked.txt");
+            // An immutable file stands for one held open by a running program: it can't be deleted.
+            Process.Start("chattr", $"+i \"{In("modules/ModA/old.dll")}\" \"{In("locked.txt")}\"").WaitForExit();
+            try
+            {
+                Assert.Equal(0, RunStart("key=value"));
+            }
+            finally
+            {
+                Process.Start("chattr", $"-i \"{In("modules/ModA/old.dll")}\" \"{In("locked.txt")}\"").WaitForExit();
+            }
+
+            Assert.Equal(new[] { "key=value" }, WaitForArguments(2000));
+            Assert.True(File.Exists(In("updates/ModA/new.dll")));
+            Assert.True(File.Exists(In("updates/OutfitTool/OutfitTool.exe")));
+        }
+
+        [Fact]
         public void WithoutUpdatesFolderDeletesModulesAndDoesNotStartMainProgram()
         {
             File.Copy(_standIn, In("OutfitTool.exe"));

@@ -104,6 +104,7 @@ namespace Start
                 {
                     _logger.Info("Checking module dir " + moduleDir);
                     string moduleName = Path.GetFileName(moduleDir);
+                    bool installed = true;
                     // A folder named OutfitTool under updates is the main application and is
                     // unpacked into the base directory itself.
                     if (moduleName == Path.GetFileNameWithoutExtension(mainModuleName))
@@ -123,6 +124,7 @@ namespace Start
                                 tryCount++;
                             }
                         } while (!cleared && tryCount < maxRetrySeconds / 0.2);
+                        installed = cleared;
                             
                         _logger.Info("Recursive copying main directory files");
                         DirectoryRecursiveCopy(moduleDir, baseDir);
@@ -152,6 +154,7 @@ namespace Start
                                     tryCount++;
                                 }
                             } while (deleted == false && tryCount < maxRetrySeconds / 0.2);
+                            installed = deleted;
                         }
 
                         string moduleTargetDir = Path.Combine(modulesDir, moduleName);
@@ -161,9 +164,12 @@ namespace Start
                     }
                     
                     // The staged folder is removed once installed, so the same update is not
-                    // applied again on the next start. A lock here throws and stops the launcher
-                    // before the restart.
-                    Directory.Delete(moduleDir, true);
+                    // applied again on the next start; while old files stay locked it is kept for the
+                    // next start. A lock here throws and stops the launcher before the restart.
+                    if (installed)
+                        Directory.Delete(moduleDir, true);
+                    else
+                        _logger.Error($"Old files of {moduleName} are still locked, the update stays staged");
                 }
 
                 // The main program is only restarted when an updates folder exists, even if it is
