@@ -13,7 +13,6 @@ namespace Start
         readonly string _fileName;
         public FileLogger()
         {
-            string baseDir = AppContext.BaseDirectory;
             _fileName = Path.Combine(AppContext.BaseDirectory, "start.log");
         }
 

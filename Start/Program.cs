@@ -87,7 +87,7 @@ namespace Start
                         }
                         catch
                         {
-                            _logger.Warning($"Module deletion error, waiting...");    
+                            _logger.Warning("Module deletion error, waiting...");    
                             Thread.Sleep(200);
                             tryCount++;
                         }
@@ -119,7 +119,7 @@ namespace Start
                             cleared = ClearMainDirectory(baseDir, safeMainDirectory);
                             if (cleared == false)
                             {
-                                _logger.Warning($"Clearing main directory error, waiting...");    
+                                _logger.Warning("Clearing main directory error, waiting...");    
                                 Thread.Sleep(200);
                                 tryCount++;
                             }
@@ -157,10 +157,8 @@ namespace Start
                             installed = deleted;
                         }
 
-                        string moduleTargetDir = Path.Combine(modulesDir, moduleName);
-                        
                         _logger.Info("Copying module files");
-                        DirectoryRecursiveCopy(moduleDir, moduleTargetDir);
+                        DirectoryRecursiveCopy(moduleDir, targetDir);
                     }
                     
                     // The staged folder is removed once installed, so the same update is not
