@@ -263,18 +263,18 @@ namespace Start
             FileInfo[] files = dir.GetFiles();
             foreach (FileInfo file in files)
             {
-                string temppath = Path.Combine(destDirName, file.Name);
+                string targetPath = Path.Combine(destDirName, file.Name);
 
                 // Existing files are left untouched; the destination must be emptied beforehand
                 // for the update to take effect.
-                if (!File.Exists(temppath))
-                    file.CopyTo(temppath, false);
+                if (!File.Exists(targetPath))
+                    file.CopyTo(targetPath, false);
             }
 
             foreach (DirectoryInfo subdir in dirs)
             {
-                string temppath = Path.Combine(destDirName, subdir.Name);
-                DirectoryRecursiveCopy(subdir.FullName, temppath);
+                string targetPath = Path.Combine(destDirName, subdir.Name);
+                DirectoryRecursiveCopy(subdir.FullName, targetPath);
             }
         }
     }
