@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 
 namespace ColorPicker
 {
-  internal class CFastPixel
+	internal class CFastPixel
 	{
-		private nint _bmpPtr = IntPtr.Zero;
+		private IntPtr _bmpPtr = IntPtr.Zero;
 		private BitmapData _bmpData;
 		private byte[] _rgbValues = Array.Empty<byte>();
 		private readonly bool _isAlpha;
